@@ -86,14 +86,14 @@ namespace Alrito {
 
 	private static Dictionary<string, string> properties = new Dictionary<string, string>();
 
-	private const string initLogUrl="http://log.tracking.example/ad/init?";
-	private const string addLogUrl="http://log.tracking.example/log/add?";
-	private const string addLtvLogUrl="http://log.tracking.example/ad/action?";
-	private const string browserCheckUrl="http://log.tracking.example/ad/setting?";
-	private const string eventLogUrl="http://log.tracking.example/events/add?";
-	private const string adReferrerUrl="http://log.tracking.example/ad/referrer?";
-	private const string advertiseUrl="http://log.tracking.example/receive/display_ad?";
-	private const string retargetUrl="http://log.tracking.example/ad/retargeting?";
+	private const string initLogUrl="https://log.tracking.example/ad/init?";
+	private const string addLogUrl="https://log.tracking.example/log/add?";
+	private const string addLtvLogUrl="https://log.tracking.example/ad/action?";
+	private const string browserCheckUrl="https://log.tracking.example/ad/setting?";
+	private const string eventLogUrl="https://log.tracking.example/events/add?";
+	private const string adReferrerUrl="https://log.tracking.example/ad/referrer?";
+	private const string advertiseUrl="https://log.tracking.example/receive/display_ad?";
+	private const string retargetUrl="https://log.tracking.example/ad/retargeting?";
 	private static string dummyDiId="000";
 	private static int mainThreadId;
 	private static bool runOnEditor=false;
@@ -307,7 +307,7 @@ namespace Alrito {
 		string mCmId=PropertyGet("SWAT_RETARGETING");
 		string mSsid=PropertyGet("SWAT_SSID");
 		string sendData = ((mSsid!=null && mSsid.Length>0)?
-				"cm_id="+mCmId+"&swat_ssid="+mSsid:"cm_id="+mCmId);
+				"cm_id="+EncodeUrl(mCmId)+"&swat_ssid="+EncodeUrl(mSsid):"cm_id="+EncodeUrl(mCmId));
 		DebugLog( "Swatlib: RetargetingThread: IN: " + sendData );
 		string timeStr=TimeString();
 		string encodedTimeStr=EncodeUrl(timeStr);
@@ -511,10 +511,12 @@ namespace Alrito {
 	public static void PropertySet( string key, string value ){
 		string shownValue = "SALT".Equals(key) ? "***" : value;
 		DebugLog("PropertySet: ("+key+" : "+shownValue+")");
-		if( properties.ContainsKey(key) ){
-			properties.Remove(key);
+		lock( properties ){
+			if( properties.ContainsKey(key) ){
+				properties.Remove(key);
+			}
+			properties.Add( key, value );
 		}
-		properties.Add( key, value );
 		if( OnMainThread() ){
 			DebugLog("PropertySet: Nonvolatile ("+key+" : "+shownValue+")");
 			PlayerPrefs.SetString( key, value );
@@ -530,14 +532,18 @@ namespace Alrito {
 
 	public static string PropertyGet( string key ){
 		string value=null;
-		if( properties.ContainsKey(key) ) value=properties[key];
+		lock( properties ){
+			if( properties.ContainsKey(key) ) value=properties[key];
+		}
 		if( string.IsNullOrEmpty(value) ){
 			if( OnMainThread() ){
 				value = PlayerPrefs.GetString( key );
 				DebugLog("PropertyGet: Nonvolatile ("+key+" : "+("SALT".Equals(key) ? "***" : value)+")");
-				if( properties.ContainsKey(key) )
-					properties.Remove(key);
-				properties.Add(key, value);
+				lock( properties ){
+					if( properties.ContainsKey(key) )
+						properties.Remove(key);
+					properties.Add(key, value);
+				}
 			}else{
 				DebugLog("PropertyGet: VALUE not defined but on BG Thread: "+key);
 			}

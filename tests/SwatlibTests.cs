@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -17,7 +18,8 @@ using Xunit;
 
 [assembly: CollectionBehavior( DisableTestParallelization = true )]
 
-/* Starts the tracking-server stand-in once, on a free loopback port, and points the library at it through the proxy setting */
+/* Starts the tracking-server stand-in once, on a free loopback port, points the library at it through the proxy setting
+   and trusts its certificate alone */
 public class ServerFixture : IDisposable {
 	public const string Salt="test-salt";
 	public readonly BlockingCollection<string> Lines=new BlockingCollection<string>();
@@ -30,8 +32,9 @@ public class ServerFixture : IDisposable {
 		probe.Stop();
 		string root=AppContext.BaseDirectory;
 		while( !Directory.Exists( Path.Combine( root, "stubs" ) ) ) root=Path.GetDirectoryName( root );
+		string cert=Path.Combine( Path.GetTempPath(), "tracking-server-" + port + ".pem" );
 		server=new Process { StartInfo=new ProcessStartInfo( "dotnet",
-			"run --project \"" + Path.Combine( root, "stubs", "TrackingServer" ) + "\" -- --urls http://127.0.0.1:" + port + " --salt " + Salt )
+			"run --project \"" + Path.Combine( root, "stubs", "TrackingServer" ) + "\" -- --urls http://127.0.0.1:" + port + " --salt " + Salt + " --cert \"" + cert + "\"" )
 			{ RedirectStandardOutput=true, UseShellExecute=false } };
 		server.OutputDataReceived += ( sender, e ) => { if( e.Data != null ) Lines.Add( e.Data ); };
 		server.Start();
@@ -42,6 +45,9 @@ public class ServerFixture : IDisposable {
 			catch( SocketException ) when( watch.Elapsed.TotalSeconds < 120 ) { Thread.Sleep( 200 ); }
 		}
 		WebRequest.DefaultWebProxy=new WebProxy( "http://127.0.0.1:" + port );
+		string trusted=X509Certificate2.CreateFromPem( File.ReadAllText( cert ) ).GetCertHashString();
+		ServicePointManager.ServerCertificateValidationCallback=( sender, certificate, chain, errors ) =>
+			certificate != null && certificate.GetCertHashString() == trusted;
 	}
 
 	public void Dispose(){
@@ -115,7 +121,7 @@ public class SwatlibTests : IClassFixture<ServerFixture> {
 			AssertSigned( Query( Until( "/ad/setting" ).Last() ) );
 			Frames( () => printed().Contains( "OpenURL: " ) );
 			string url=printed().Split( '\n' ).First( line => line.StartsWith( "OpenURL: " ) ).Trim();
-			Assert.StartsWith( "OpenURL: http://log.tracking.example/ad/init?", url );
+			Assert.StartsWith( "OpenURL: https://log.tracking.example/ad/init?", url );
 			NameValueCollection init=Query( url );
 			Assert.Equal( new[] { ServiceId, AdId, ClientId, MediaId, "myapp", "open" },
 				new[] { init["service_id"], init["ad_id"], init["client_id_str"], init["media_id_str"], init["url_scheme"], init["url_host"] } );
@@ -166,6 +172,17 @@ public class SwatlibTests : IClassFixture<ServerFixture> {
 				query["user_identifier"], query["app_version"] } );
 		swat.SendEvent( "pattern-2" );
 		Assert.Equal( "pattern-2", Query( Until( "/log/add" ).Last() )["pattern_id"] );
+
+		/* A send thread reads the fields while the main thread sets them again: it sees the value, never a gap */
+		int misses=0;
+		Stopwatch watch=Stopwatch.StartNew();
+		Thread reader=new Thread( () => {
+			while( watch.ElapsedMilliseconds < 3000 && misses == 0 )
+				if( Swatlib.PropertyGet( "APP_VERSION" ) != "2.5" ) misses++;
+		} );
+		reader.Start();
+		while( reader.IsAlive ) Swatlib.PropertySet( "APP_VERSION", "2.5" );
+		Assert.Equal( 0, misses );
 	}
 
 	[Fact]
