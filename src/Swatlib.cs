@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace Alrito {
     public class Swatlib {
-	public const int Success=(int)0;
+	public const int Success=0;
 	public const int Error=1;
 	private const string libraryVersionNumber="1.3.0";
 
@@ -178,7 +178,7 @@ namespace Alrito {
 			PropertySet( "USER_IDENTIFIER", uniqId );
 		}
 
-		int nLaunch=(int)Int32.Parse(PropertyGet("launches"));
+		int nLaunch=Int32.Parse(PropertyGet("launches"));
 		if( nLaunch > 0 ){
 			DebugLog("Swatlib:nLaunch:"+nLaunch);
 			return Swatlib.Success;
@@ -265,7 +265,7 @@ namespace Alrito {
 	} /* initThread */
 
 	public bool  InitShouldExecute() {
-		int nLaunch=(int)Int32.Parse(PropertyGet("launches"));
+		int nLaunch=Int32.Parse(PropertyGet("launches"));
 		DebugLog("Swatlib:nLaunch:"+nLaunch);
 		if( nLaunch > 0 ){
 			return false;
